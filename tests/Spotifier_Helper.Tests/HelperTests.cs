@@ -48,17 +48,24 @@ namespace Spotifier_Helper.Tests
         {
             File.CreateSymbolicLink("NotifierMiniplayer", "/bin/sleep");
             using Process miniplayer = Process.Start("./NotifierMiniplayer", "60");
-            setStatus(true, "First");
-            Task helper = runHelper();
-            waitForOutput(output(true, "First"));
+            Task helper;
+            try
+            {
+                setStatus(true, "First");
+                helper = runHelper();
+                waitForOutput(output(true, "First"));
 
-            setStatus(true, "Second");
-            waitForOutput(output(true, "Second"));
-            setStatus(false, "Second");
-            waitForOutput(output(false, "Second"));
-
-            miniplayer.Kill();
-            miniplayer.WaitForExit();
+                setStatus(true, "Second");
+                waitForOutput(output(true, "Second"));
+                setStatus(false, "Second");
+                waitForOutput(output(false, "Second"));
+            }
+            finally
+            {
+                // a failing test leaves no stand-in running for the next one
+                miniplayer.Kill();
+                miniplayer.WaitForExit();
+            }
             await helper.WaitAsync(TimeSpan.FromSeconds(5));
         }
 
