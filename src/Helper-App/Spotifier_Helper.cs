@@ -93,27 +93,35 @@ namespace Spotifier_Helper
                 // stop listening until writing done
                 eventProvider.Stop();
 
-                // Get the status from the spotify client
-                Status status = Spotify.DataProviderInstance.UpdateStatus();
-                // Get the track info from the status component
-                Track trackInfo = status.Track;
+                try
+                {
+                    // Get the status from the spotify client
+                    Status status = Spotify.DataProviderInstance.UpdateStatus();
+                    // Get the track info from the status component
+                    Track trackInfo = status.Track;
 
-                // Generate the settings part of the ini file
-                string flagsSec = "[Flags]\n" +
-                    "playing=" + status.Playing.ToString().ToLower() + "\n";
+                    // Generate the settings part of the ini file
+                    string flagsSec = "[Flags]\n" +
+                        "playing=" + status.Playing.ToString().ToLower() + "\n";
 
-                // Generate the track info part of the ini file
-                string trackInfoSec = "[TrackInfo]\n" +
-                    "name=" + trackInfo.Name + "\n" +
-                    "artist=" + trackInfo.Artist + "\n" +
-                    "album=" + trackInfo.Album + "\n";
+                    // Generate the track info part of the ini file
+                    string trackInfoSec = "[TrackInfo]\n" +
+                        "name=" + trackInfo.Name + "\n" +
+                        "artist=" + trackInfo.Artist + "\n" +
+                        "album=" + trackInfo.Album + "\n";
 
                 
-                // print to the terminal for debug
-                Console.WriteLine(flagsSec + "\n" + trackInfoSec);
+                    // print to the terminal for debug
+                    Console.WriteLine(flagsSec + "\n" + trackInfoSec);
 
-                // Write the content into "output.ini" file
-                File.WriteAllText("output.ini", flagsSec + "\n" + trackInfoSec + "------\n");
+                    // Write the content into "output.ini" file
+                    File.WriteAllText("output.ini", flagsSec + "\n" + trackInfoSec + "------\n");
+                }
+                catch (Exception e)
+                {
+                    // a failed query or write must not stop the listening: report it and go on
+                    Console.WriteLine(e.Message);
+                }
 
                 // Start the listening after we done writing the output
                 eventProvider.Start();

@@ -60,7 +60,15 @@ namespace nSpotify
         private void poll()
         {
             Status before = last;
-            last = Spotify.DataProviderInstance.UpdateStatus();
+            try
+            {
+                last = Spotify.DataProviderInstance.UpdateStatus();
+            }
+            catch (Exception)
+            {
+                // a status that can't be read now is read again at the next poll
+                return;
+            }
             if (last.Track != before.Track)
                 TrackChanged?.Invoke(this, new TrackChangedEventArgs());
             if (last.Playing != before.Playing)

@@ -59,6 +59,15 @@ namespace Spotifier_Helper.Tests
                 waitForOutput(output(true, "Second"));
                 setStatus(false, "Second");
                 waitForOutput(output(false, "Second"));
+
+                // a write that fails while output.ini is locked does not stop the listening
+                using (new FileStream("output.ini", FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    setStatus(true, "Second");
+                    Thread.Sleep(300);
+                }
+                setStatus(true, "Third");
+                waitForOutput(output(true, "Third"));
             }
             finally
             {
